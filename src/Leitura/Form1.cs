@@ -195,6 +195,8 @@ namespace Leitura
         {
             // desabilita o timer
             timer1.Enabled = false;
+            // No Mono o evento DataReceived nunca é disparado: entrega ao Handler os dados que aguardam na porta
+            if (Type.GetType("Mono.Runtime") != null && pp.IsOpen && pp.BytesToRead > 0) SerialDataReceivedEventHandler(pp, null);
             int tam;
             // verifica a quantidade de dados no buffer e desprez o tamanho do cabeçalho da imagem ( 16 bytes )
             if ((tam = TamanhoBuffer()) > TAM_HEADER)
