@@ -370,7 +370,7 @@ namespace Leitura
                 // verifica se os arquivos foram criado
                 for (int x = 1; x < fim; x++)
                 {
-                    if (!System.IO.File.Exists( ipath + @"\" + iRDZ + "_" + x.ToString().PadLeft(5,'0')  +".bin"))
+                    if (!System.IO.File.Exists( System.IO.Path.Combine(ipath, iRDZ + "_" + x.ToString().PadLeft(5,'0')  +".bin")))
                     {
                         MessageBox.Show("A imagem " + x + " não foi gerada!");
                         return;

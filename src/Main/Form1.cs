@@ -311,7 +311,7 @@ namespace Main
                 return;
             }
             // Caminho do arquivo de redução Z, que deve ficar dentro do diretorio dos arquivos binários
-            string RZ_arquivo = ipath + @"\" + NSerie + "_" + RZ_nome + ".RZ";
+            string RZ_arquivo = Path.Combine(ipath, NSerie + "_" + RZ_nome + ".RZ");
             if (!error && !DentroDoDiretorio(ipath, RZ_arquivo))
             {
                 MessageBox.Show("Número de série inválido para o nome do arquivo: " + NSerie, "Erro:");
@@ -333,7 +333,7 @@ namespace Main
                 for (x = 1; x <= numero_imagem; x++)
                 {
                     // Obtém o caminho e o nome de cada arquivo de imagem com extensão .bin
-                    RZ = ipath_temp + @"\" + RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin";
+                    RZ = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
                     // Atualiza a progressBar
                     progressBar1.Value = x;
                     if (!System.IO.File.Exists(RZ))
@@ -394,7 +394,7 @@ namespace Main
                     for (x = 1; x <= numero_imagem; x++)
                     {
                         progressBar1.Value = x;
-                        RZ = ipath_temp + @"\" + RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin";
+                        RZ = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
                         if (System.IO.File.Exists(RZ))
                         {
                             System.IO.File.Delete(RZ);
@@ -446,7 +446,7 @@ namespace Main
             for (x = 1; x <= 65535 && !i; x++)
             {
 
-                NomeArq = ipath_temp + @"\" + RZ + @"_" + String.Format("{0:00000}", x) + @".bin";
+                NomeArq = Path.Combine(ipath_temp, RZ + @"_" + String.Format("{0:00000}", x) + @".bin");
                 if (!System.IO.File.Exists(NomeArq))
                 {
                     MessageBox.Show("Não foi possível abrir os dados referentes a imagem " + x);
