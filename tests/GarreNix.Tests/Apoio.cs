@@ -15,6 +15,7 @@ namespace GarreNix.Tests
     public abstract class Apoio : IDisposable
     {
         protected const string RZ = "20261213_101500";
+        protected const string TRABALHO = "Arquivos de Trabalho";   // pasta de trabalho padrão do programa
         protected readonly string pasta;
         private readonly string anterior = Environment.CurrentDirectory;
 

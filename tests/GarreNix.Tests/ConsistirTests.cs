@@ -9,7 +9,6 @@ namespace GarreNix.Tests
     // J7: "Consistir Dados e Gerar RZ"
     public class ConsistirTests : Apoio
     {
-        private const string TRABALHO = "Arquivos de Trabalho";
         private const string SAIDA = "Arquivos Binários";
         private readonly Main.Form1 principal;
 

@@ -12,12 +12,9 @@ namespace GarreNix.Tests
     {
         private readonly Leitura.Form1 leitura;
 
-        // Pasta relativa, como a janela principal a entrega
-        private const string TRABALHO = "Arquivos de Trabalho";
-
         public LeituraTests()
         {
-            Directory.CreateDirectory(TRABALHO);
+            Directory.CreateDirectory(TRABALHO);   // pasta relativa, como a janela principal a entrega
             leitura = new Leitura.Form1 { path = TRABALHO, RDZ = "" };
         }
 
