@@ -10,16 +10,17 @@ namespace GarreNix.Tests
         [Fact]
         public void Inicio_LeIniECriaAsPastas()
         {
-            File.WriteAllText(Path.GetFileNameWithoutExtension(Application.ExecutablePath) + ".ini",
+            string ini = Path.GetFileNameWithoutExtension(Application.ExecutablePath) + ".ini";
+            File.WriteAllText(ini,
                 "[Outra]\npath=Errada\n[Configuracao]\npath_temp = Trabalho Teste\npath=Saida Teste\n");
             using (new Main.Form1()) { }
             Assert.True(Directory.Exists("Trabalho Teste"));
             Assert.True(Directory.Exists("Saida Teste"));
             Assert.False(Directory.Exists("Errada"));
 
-            File.Delete(Path.GetFileNameWithoutExtension(Application.ExecutablePath) + ".ini");
+            File.Delete(ini);
             using (new Main.Form1()) { }
-            Assert.True(Directory.Exists("Arquivos de Trabalho"));
+            Assert.True(Directory.Exists(TRABALHO));
             Assert.True(Directory.Exists("Arquivos Binários"));
         }
 
@@ -46,7 +47,7 @@ namespace GarreNix.Tests
                     leitura.RDZ = RZ;
                     leitura.Close();
                 });
-                Assert.Equal("Arquivos de Trabalho", caminho);
+                Assert.Equal(TRABALHO, caminho);
                 Assert.Equal(RZ, Campo<TextBox>(f, "tbRZ").Text);
                 Assert.True(Campo<Button>(f, "btValida").Enabled);
             }
