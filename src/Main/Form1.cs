@@ -59,8 +59,8 @@ namespace Main
 			//
 			InitializeComponent();
 
-            // Aloca uma string de aonde são obtidos os dados relativos ao nome do arquivo ini
-            string iniPath = Path.GetFileNameWithoutExtension(Application.ExecutablePath) + ".ini";
+            // Aloca uma string de aonde são obtidos os dados relativos ao nome do arquivo ini ( ao lado do executável )
+            string iniPath = Path.ChangeExtension(Application.ExecutablePath, ".ini");
             // Obtém o diretório temporario que devem gravadas as imagens do Datamatrix
             System.Text.StringBuilder aux = new System.Text.StringBuilder(255);
             // Lê a variável Path do arquivo ini

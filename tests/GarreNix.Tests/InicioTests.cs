@@ -10,15 +10,16 @@ namespace GarreNix.Tests
         [Fact]
         public void Inicio_LeIniECriaAsPastas()
         {
-            string ini = Path.GetFileNameWithoutExtension(Application.ExecutablePath) + ".ini";
+            // o ini fica ao lado do executável, não na pasta atual
+            string ini = Path.ChangeExtension(Application.ExecutablePath, ".ini");
             File.WriteAllText(ini,
                 "[Outra]\npath=Errada\n[Configuracao]\npath_temp = Trabalho Teste\npath=Saida Teste\n");
-            using (new Main.Form1()) { }
+            try { using (new Main.Form1()) { } }
+            finally { File.Delete(ini); }   // não fica ao lado do executável dos testes
             Assert.True(Directory.Exists("Trabalho Teste"));
             Assert.True(Directory.Exists("Saida Teste"));
             Assert.False(Directory.Exists("Errada"));
 
-            File.Delete(ini);
             using (new Main.Form1()) { }
             Assert.True(Directory.Exists(TRABALHO));
             Assert.True(Directory.Exists("Arquivos Binários"));
