@@ -329,54 +329,63 @@ namespace Main
                 // Atualiza o valor progressbar, de forma que represente dinamicamento a 
                 progressBar1.Minimum = 1;
                 progressBar1.Maximum = numero_imagem;
-                // Faz o Loop em todas as imagens
-                for (x = 1; x <= numero_imagem; x++)
+                try
                 {
-                    // Obtém o caminho e o nome de cada arquivo de imagem com extensão .bin
-                    RZ = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
-                    // Atualiza a progressBar
-                    progressBar1.Value = x;
-                    if (!System.IO.File.Exists(RZ))
+                    // Faz o Loop em todas as imagens
+                    for (x = 1; x <= numero_imagem; x++)
                     {
-                        MessageBox.Show("Não foi possível abrir o arquivo:" + Environment.NewLine + "\"" + RZ + "\"", "Erro:");
-                        error = true;
-                        break;
-                    }
-                    System.IO.BinaryReader READ_RZ = new System.IO.BinaryReader(System.IO.File.Open(RZ, System.IO.FileMode.Open));
-                    int tam = READ_RZ.Read(buf, 0, buf.Length);
-                    READ_RZ.Close();
-                    // Verifica o tamanho do buffer para que na há algum tipo de problema com o arquivo binário
-                    if (tam >= 16)
-                    {
-                        // Verifica se o buffer esta compactado
-                        if ((buf[9] & 0x40) > 0)
+                        // Obtém o caminho e o nome de cada arquivo de imagem com extensão .bin
+                        RZ = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
+                        // Atualiza a progressBar
+                        progressBar1.Value = x;
+                        if (!System.IO.File.Exists(RZ))
                         {
-                            // Cria os buffers para expandir os dados recebidos no formato Zip
-                            byte[] buf_zip = new byte[tam - 16];
-                            byte[] buf_unzip = new byte[5120];
-                            // Copia os dados do buffer para expandir
-                            System.Array.Copy(buf, 16, buf_zip, 0, tam - 16);
-                            // expande os dados referes ao arquivo Zip
-                            int length = LZ_Uncompress(buf_zip, buf_unzip, tam - 16);
-                            // grava os dados retirados do arquivo compactado
-                            RZ_Writer.Write(buf_unzip, 0, length);
-                            // verifica se o tamanho do dado na decodificado na compactação é o mesmo do expandido para verificar se todos os dados foram extraidos corretamente
-                            if (buf[10] + buf[11] * 256 != length)
-                            {
-                                MessageBox.Show("Erro no tamanho do buffer");
-                                error = true;
-                                break;
-                            }
+                            MessageBox.Show("Não foi possível abrir o arquivo:" + Environment.NewLine + "\"" + RZ + "\"", "Erro:");
+                            error = true;
+                            break;
                         }
-                        else // caso o buffer esteja fora do formato Zip
+                        int tam;
+                        using (System.IO.BinaryReader READ_RZ = new System.IO.BinaryReader(System.IO.File.Open(RZ, System.IO.FileMode.Open)))
+                            tam = READ_RZ.Read(buf, 0, buf.Length);
+                        // Verifica o tamanho do buffer para que na há algum tipo de problema com o arquivo binário
+                        if (tam >= 16)
                         {
-                            // Grava apenas os dados relativos ao arquivo retirado do dispositivo com exceção aos dados do cabeçalho do dispositivo(16 bytes)
-                            RZ_Writer.Write(buf, 16, tam - 16);
+                            // Verifica se o buffer esta compactado
+                            if ((buf[9] & 0x40) > 0)
+                            {
+                                // Cria os buffers para expandir os dados recebidos no formato Zip
+                                byte[] buf_zip = new byte[tam - 16];
+                                byte[] buf_unzip = new byte[5120];
+                                // Copia os dados do buffer para expandir
+                                System.Array.Copy(buf, 16, buf_zip, 0, tam - 16);
+                                // expande os dados referes ao arquivo Zip
+                                int length = LZ_Uncompress(buf_zip, buf_unzip, tam - 16);
+                                // grava os dados retirados do arquivo compactado
+                                RZ_Writer.Write(buf_unzip, 0, length);
+                                // verifica se o tamanho do dado na decodificado na compactação é o mesmo do expandido para verificar se todos os dados foram extraidos corretamente
+                                if (buf[10] + buf[11] * 256 != length)
+                                {
+                                    MessageBox.Show("Erro no tamanho do buffer");
+                                    error = true;
+                                    break;
+                                }
+                            }
+                            else // caso o buffer esteja fora do formato Zip
+                            {
+                                // Grava apenas os dados relativos ao arquivo retirado do dispositivo com exceção aos dados do cabeçalho do dispositivo(16 bytes)
+                                RZ_Writer.Write(buf, 16, tam - 16);
+                            }
                         }
                     }
                 }
-                // fecha o arquivo que foi gerado da redução Z
-                RZ_Writer.Close();
+                finally
+                {
+                    // fecha o arquivo que foi gerado da redução Z
+                    RZ_Writer.Close();
+                }
+                // remove o arquivo incompleto caso tenha ocorrido algum erro na gravação
+                if (error)
+                    System.IO.File.Delete(RZ_arquivo);
             }
             // caso nenhum erro tenha ocorrido na geração da redução Z
             if (!error)
