@@ -118,6 +118,28 @@ namespace Leitura
             // retorna a quantidade de dados que foram retirados do buffer
             return ( retorno );
         }
+        // Devolve ao início do buffer os dados retirados a mais ( pertencem à próxima imagem )
+        private int DevolveBuffer(byte[] buf, int ini, int tam)
+        {
+            // Aguarda a disponibilidade do mutex
+            mm.WaitOne();
+            // Verifica o espaço disponível no buffer
+            if (iCount + tam > BUFFER_MAX_TAM)
+            {
+                mm.ReleaseMutex();
+                return ( -1 );
+            }
+            // Recua o indice de saída e copia os dados na ordem em que foram recebidos
+            iOut = (iOut - tam + BUFFER_MAX_TAM) % BUFFER_MAX_TAM;
+            for (int i = 0; i < tam; i++)
+            {
+                sBuffer[(iOut + i) % BUFFER_MAX_TAM] = buf[ini + i];
+            }
+            iCount += tam;
+            // Libera o mutex
+            mm.ReleaseMutex();
+            return ( 0 );
+        }
         // Função que trata os dados recebidos na porta serial
         private void SerialDataReceivedEventHandler(object sender,
                            System.IO.Ports.SerialDataReceivedEventArgs e)
@@ -127,7 +149,7 @@ namespace Leitura
             // aloca um buffer onde serão armazenados os dados do buffer da porta serial
             byte[] buf = new byte[sp.BytesToRead];
             // obtém os dados da serial e armazena a quantidade de dados obtida
-            int r = sp.Read(buf, 0, sp.BytesToRead);
+            int r = sp.Read(buf, 0, buf.Length);
             // Insere os dados recebidos no buffer
             InsereBuffer(buf,r);
 
@@ -294,6 +316,11 @@ namespace Leitura
                         }
 
                     } while (ini_time + 2000 >= System.Environment.TickCount && tam < tam_total);
+                    // Os dados além do tamanho da imagem já são da próxima: voltam ao buffer
+                    if ( tam > tam_total && DevolveBuffer(buffer, tam_total, tam - tam_total) == 0 )
+                    {
+                        tam = tam_total;
+                    }
                     if ( tam_total != tam )
                     {
                         listBox1.Items.Add("tamanho do buffer inválido");

@@ -53,6 +53,17 @@ namespace GarreNix.Tests
         }
 
         [Fact]
+        public void Imagem_DoisQuadrosJuntos()
+        {
+            byte[] primeiro = Quadro(1, 0x80, Encoding.ASCII.GetBytes("primeira imagem"), 15);
+            byte[] segundo = Quadro(2, 0, Encoding.ASCII.GetBytes("segunda"), 7);
+            Recebe(primeiro.Concat(segundo).ToArray());
+            Chama(leitura, "timer1_Tick", null, EventArgs.Empty);
+            Assert.Equal(primeiro, File.ReadAllBytes(Path.Combine(TRABALHO, RZ + "_00001.bin")));
+            Assert.Equal(segundo, File.ReadAllBytes(Path.Combine(TRABALHO, RZ + "_00002.bin")));
+        }
+
+        [Fact]
         public void Imagem_SemAssinaturaOuDeTamanhoErrado()
         {
             byte[] quadro = Quadro(1, 0, new byte[20], 20);
