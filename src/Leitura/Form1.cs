@@ -176,6 +176,7 @@ namespace Leitura
                 // Grava a configuração da porta serial no registro
                 RegistryKey reg = Registry.CurrentUser.CreateSubKey("Software\\Cyravia\\" + Application.ProductName);
                 reg.SetValue(comboBox1.Name, comboBox1.Text);
+                reg.Close();
 
                 // Altera o botão para fechar
                 button1.Text = "&Fecha";
@@ -228,8 +229,16 @@ namespace Leitura
                 // Obtém os dados do buffer
                 if ( ( tam = RetiraBuffer(buf, tam)) > 0 )
                 {
-                    // Caso exista algo no buffer faz o tratamento da informação recebida
-                    TrataBuffer(buf,tam);
+                    try
+                    {
+                        // Caso exista algo no buffer faz o tratamento da informação recebida
+                        TrataBuffer(buf,tam);
+                    }
+                    finally
+                    {
+                        // Habilita o timer mesmo que a gravação do arquivo falhe
+                        timer1.Enabled = true;
+                    }
                 }
             }
             // Habilita o timer
@@ -348,10 +357,16 @@ namespace Leitura
                 System.IO.FileStream fp = new System.IO.FileStream( ipath + @"\"+ aux_file, System.IO.FileMode.Create);
                 // Inicializa a estrutura que fará a gravação baseada nos bytes do arquivo
                 System.IO.BinaryWriter bw = new System.IO.BinaryWriter(fp, System.Text.Encoding.Default);
-                // Grava os dados recebidos no buffer que é um bitmap
-                bw.Write(buffer, 0, tam);
-                // Fecha o arquivo de gravação
-                bw.Close();
+                try
+                {
+                    // Grava os dados recebidos no buffer que é um bitmap
+                    bw.Write(buffer, 0, tam);
+                }
+                finally
+                {
+                    // Fecha o arquivo de gravação
+                    bw.Close();
+                }
                 // Adiciona na mensagem referente a quantidade de bytes gravados a informação do nome do arquivo e diretório onde foi gravado
                 listBox1.Items.Add("O arquivo " + aux_file + " foi criado em \"" + ipath +"\"");
                 // função Referente ao controle do scroll da listbox
@@ -369,9 +384,11 @@ namespace Leitura
 
         private void CheckScroll()
         {
-            if ( listBox1.Items.Count > listBox1.ItemHeight )
+            // quantidade de itens visíveis na listbox
+            int visiveis = listBox1.ClientSize.Height / listBox1.ItemHeight;
+            if ( listBox1.Items.Count > visiveis )
             {
-                listBox1.TopIndex = listBox1.Items.Count - listBox1.ItemHeight;
+                listBox1.TopIndex = listBox1.Items.Count - visiveis;
             }
         }
 
@@ -383,6 +400,7 @@ namespace Leitura
                 comboBox1.Text = reg.GetValue(comboBox1.Name).ToString();
                 button1_Click(null, null);
             }
+            reg.Close();
         }
 
         private void button2_Click(object sender, EventArgs e)
