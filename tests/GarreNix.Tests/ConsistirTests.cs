@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GarreNix.Tests
 {
-    // J7: "Consistir Dados e Gerar RZ"
+    // "Consistir Dados e Gerar RZ"
     public class ConsistirTests : Apoio
     {
         private const string SAIDA = "Arquivos Binários";

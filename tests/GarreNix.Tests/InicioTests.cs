@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GarreNix.Tests
 {
-    // J1, J2, J3: a janela principal
+    // A janela principal
     public class InicioTests : Apoio
     {
         [Fact]

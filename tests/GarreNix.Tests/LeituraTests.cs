@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GarreNix.Tests
 {
-    // J4, J5, J6: o diálogo da leitora serial
+    // O diálogo da leitora serial
     public class LeituraTests : Apoio
     {
         private readonly Leitura.Form1 leitura;
