@@ -128,13 +128,13 @@ namespace Leitura
         #region Variaveis de interesse no tratamento dos buffers
 
         // Porta Serial
-        private System.IO.Ports.SerialPort pp;
+        private System.IO.Ports.SerialPort serial;
 
         private int iIn;        // indice de entrada
         private int iOut;       // indice de saida
         private int iCount;     // contador de dados no buffer
 
-        private System.Threading.Mutex mm;              // Mutex de controle
+        private System.Threading.Mutex mutex;           // Mutex de controle
 
         private string ipath;                           // string referente ao diretorio onde são gravados os arquivos
         #endregion

@@ -21,10 +21,10 @@ namespace Leitura
         public Form1()
         {
             InitializeComponent();
-            pp = new SerialPort();   // Inicializa a porta serial
+            serial = new SerialPort();   // Inicializa a porta serial
             // Configura o Handler que verifica a chegada de um dado pela serial
-            pp.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(SerialDataReceivedEventHandler);
-            mm = new Mutex();        // Inicializa os mutexes
+            serial.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(serial_DataReceived);
+            mutex = new Mutex();         // Inicializa os mutexes
         }
 
         public string RDZ
@@ -44,7 +44,7 @@ namespace Leitura
         private int InsereBuffer(byte[] buf,int count)
         {
             // Aguarda a disponibilidade do mutex
-            mm.WaitOne();  
+            mutex.WaitOne();  
             // Verifica o espaço disponível no buffer
             if ( iCount < BUFFER_MAX_TAM )
             {           
@@ -64,14 +64,14 @@ namespace Leitura
                     if (++iCount >= BUFFER_MAX_TAM) 
                     {
                         // Caso atinja o tamanho máximo do buffer libera o mutex
-                        mm.ReleaseMutex(); 
+                        mutex.ReleaseMutex(); 
                         // informa que não foi possível armazenar
                         return ( -1 );
                     }
                 }
             }
             // Libera o mutex
-            mm.ReleaseMutex();
+            mutex.ReleaseMutex();
             // Indica sucesso na inserção
             return ( 0 );
         }
@@ -80,9 +80,9 @@ namespace Leitura
         private int TamanhoBuffer()
         {
             int tam;
-            mm.WaitOne();
+            mutex.WaitOne();
             tam = iCount;
-            mm.ReleaseMutex();
+            mutex.ReleaseMutex();
             return ( tam );
         }
         private int RetiraBuffer(byte[] buf, int tam)
@@ -90,7 +90,7 @@ namespace Leitura
             int retorno = 0; // contador de dados retirados
 
             // Aguarda a disponibilidade do mutex
-            mm.WaitOne();  
+            mutex.WaitOne();  
 
             // Verifica a quantidade de informações armazenadas
             if (iCount > 0)
@@ -113,7 +113,7 @@ namespace Leitura
                 }
             }
             // Libera o mutex
-            mm.ReleaseMutex();
+            mutex.ReleaseMutex();
 
             // retorna a quantidade de dados que foram retirados do buffer
             return ( retorno );
@@ -122,11 +122,11 @@ namespace Leitura
         private int DevolveBuffer(byte[] buf, int ini, int tam)
         {
             // Aguarda a disponibilidade do mutex
-            mm.WaitOne();
+            mutex.WaitOne();
             // Verifica o espaço disponível no buffer
             if (iCount + tam > BUFFER_MAX_TAM)
             {
-                mm.ReleaseMutex();
+                mutex.ReleaseMutex();
                 return ( -1 );
             }
             // Recua o indice de saída e copia os dados na ordem em que foram recebidos
@@ -137,11 +137,11 @@ namespace Leitura
             }
             iCount += tam;
             // Libera o mutex
-            mm.ReleaseMutex();
+            mutex.ReleaseMutex();
             return ( 0 );
         }
         // Função que trata os dados recebidos na porta serial
-        private void SerialDataReceivedEventHandler(object sender,
+        private void serial_DataReceived(object sender,
                            System.IO.Ports.SerialDataReceivedEventArgs e)
         {
             // faz um cast para obter os parametros da porta serial
@@ -185,15 +185,15 @@ namespace Leitura
                 // Inicializa os dados a serem recebidos da porta serial
                 iIn = iOut = iCount = 0;
                 // Configura a porta serial
-                pp.BaudRate = 9600;
-                pp.DataBits = 8;
-                pp.Parity = Parity.None;
-                pp.StopBits = StopBits.One;
-                pp.PortName = comboBox1.Text;
+                serial.BaudRate = 9600;
+                serial.DataBits = 8;
+                serial.Parity = Parity.None;
+                serial.StopBits = StopBits.One;
+                serial.PortName = comboBox1.Text;
                 try
                 {
                     // abre a porta serial
-                    pp.Open();
+                    serial.Open();
                 }
                 catch ( Exception ex )
                 {
@@ -210,7 +210,7 @@ namespace Leitura
                 // fecha a porta serial
                 button1.Text = "&Abre";
                 comboBox1.Enabled = true;
-                pp.Close();
+                serial.Close();
             }
         }
 
@@ -219,7 +219,7 @@ namespace Leitura
             // desabilita o timer
             timer1.Enabled = false;
             // No Mono o evento DataReceived nunca é disparado: entrega ao Handler os dados que aguardam na porta
-            if (Type.GetType("Mono.Runtime") != null && pp.IsOpen && pp.BytesToRead > 0) SerialDataReceivedEventHandler(pp, null);
+            if (Type.GetType("Mono.Runtime") != null && serial.IsOpen && serial.BytesToRead > 0) serial_DataReceived(serial, null);
             int tam;
             // verifica a quantidade de dados no buffer e desprez o tamanho do cabeçalho da imagem ( 16 bytes )
             if ((tam = TamanhoBuffer()) > TAM_HEADER)
