@@ -279,15 +279,15 @@ namespace Leitura
                 int indice = buffer[7] + ( buffer[8] * 256);
                 // Obtem a informação referente a última foto
                 int tp = buffer[9];
-                // Obtém o indice do arquivo de troca
-                int troca = buffer[10] + ( buffer[11] * 256 );
+                // Obtém o tamanho dos dados expandidos
+                int tam_expandido = buffer[10] + ( buffer[11] * 256 );
                 // Obtém o tamanho do buffer
                 int tam_buffer = buffer[12] + ( buffer[13] * 256 );
                 // Verifica se o buffer foi compactado
                 if ( ( tp & 0x40 ) == 0 )
                 {
                     // calcula o tamanho do buffer 
-                    tam_total = troca + TAM_HEADER;
+                    tam_total = tam_expandido + TAM_HEADER;
                 }
                 else
                 {
