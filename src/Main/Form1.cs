@@ -297,7 +297,7 @@ namespace Main
             bool NS_num = false;
             string RZ_nome = "";
             string NSerie = "";
-            string RZ = "";                 // Nome do arquivo de redução Z, com relação a data e hora contida no dataMatrix
+            string NomeArq = "";            // Nome do arquivo de imagem, com relação a data e hora contida no dataMatrix
             byte[] buf = new byte[2048];    // Buffer de leitura para salvar os dados do arquivo binário
 
             RZ_nome = tbRZ.Text;
@@ -335,17 +335,17 @@ namespace Main
                     for (x = 1; x <= numero_imagem; x++)
                     {
                         // Obtém o caminho e o nome de cada arquivo de imagem com extensão .bin
-                        RZ = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
+                        NomeArq = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
                         // Atualiza a progressBar
                         progressBar1.Value = x;
-                        if (!System.IO.File.Exists(RZ))
+                        if (!System.IO.File.Exists(NomeArq))
                         {
-                            MessageBox.Show("Não foi possível abrir o arquivo:" + Environment.NewLine + "\"" + RZ + "\"", "Erro:");
+                            MessageBox.Show("Não foi possível abrir o arquivo:" + Environment.NewLine + "\"" + NomeArq + "\"", "Erro:");
                             error = true;
                             break;
                         }
                         int tam;
-                        using (System.IO.BinaryReader READ_RZ = new System.IO.BinaryReader(System.IO.File.Open(RZ, System.IO.FileMode.Open)))
+                        using (System.IO.BinaryReader READ_RZ = new System.IO.BinaryReader(System.IO.File.Open(NomeArq, System.IO.FileMode.Open)))
                             tam = READ_RZ.Read(buf, 0, buf.Length);
                         // Verifica o tamanho do buffer para que na há algum tipo de problema com o arquivo binário
                         if (tam >= 16)
@@ -403,10 +403,10 @@ namespace Main
                     for (x = 1; x <= numero_imagem; x++)
                     {
                         progressBar1.Value = x;
-                        RZ = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
-                        if (System.IO.File.Exists(RZ))
+                        NomeArq = Path.Combine(ipath_temp, RZ_nome + "_" + string.Format("{0:00000}", x) + @".bin");
+                        if (System.IO.File.Exists(NomeArq))
                         {
-                            System.IO.File.Delete(RZ);
+                            System.IO.File.Delete(NomeArq);
                         }
                     }
                 }
@@ -433,12 +433,12 @@ namespace Main
         // Botão que faz a leitura do Datamatrix
         private void button1_Click(object sender, EventArgs e)
         {
-            Leitura.Form1 pp = new Leitura.Form1();
-            pp.path = ipath_temp;
-            pp.ShowDialog();
-            if (pp.RDZ != "")
+            Leitura.Form1 leitura = new Leitura.Form1();
+            leitura.path = ipath_temp;
+            leitura.ShowDialog();
+            if (leitura.RDZ != "")
             {
-                tbRZ.Text = pp.RDZ;
+                tbRZ.Text = leitura.RDZ;
                 btValida.Enabled = true;
             }
         }
@@ -447,12 +447,12 @@ namespace Main
         public bool VerificaArquivos(string RZ, ref string NUMERO_SERIE, ref bool ns, ref int numero_imagens)
         {
             int x;
-            bool i = false;
+            bool ultima = false;
             string NomeArq = "";
             byte[] buf = new byte[2048];
 
             // FAz leitura dos arquivos apartir da imagem 1 é caso o sistema identifique que é a ultima, para o loop
-            for (x = 1; x <= 65535 && !i; x++)
+            for (x = 1; x <= 65535 && !ultima; x++)
             {
 
                 NomeArq = Path.Combine(ipath_temp, RZ + @"_" + String.Format("{0:00000}", x) + @".bin");
@@ -468,7 +468,7 @@ namespace Main
                 {
                     if ((buf[9] & 0x80) != 0x80)
                     {
-                        i = true;
+                        ultima = true;
                         numero_imagens = x;
                     }
                     byte[] unzipBuf = new byte[5120];
